@@ -122,7 +122,7 @@ internal static class Setup {
   }
 
   static HttpWebResponse Request(string method, long offset) {
-    var r = (HttpWebRequest)WebRequest.Create(DataUrl);
+    var r = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("SETUP_DATA_URL") ?? DataUrl);
     // With redirects disabled, any redirect response makes GetResponse throw.
     r.Method = method; r.AllowAutoRedirect = false; r.Timeout = 25000; r.ReadWriteTimeout = 60000;
     if (offset > 0) r.AddRange(offset);
