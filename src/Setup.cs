@@ -206,8 +206,8 @@ internal static class Setup {
 
   static void CreateShortcut(string destination) {
     string shortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "SupremeGW Global SIM.lnk");
-    dynamic shortcut = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-    dynamic link = shortcut.CreateShortcut(shortcutPath);
+    dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+    dynamic link = shell.CreateShortcut(shortcutPath);
     link.TargetPath = Path.Combine(destination, Launcher);
     link.WorkingDirectory = destination;
     link.IconLocation = Path.Combine(destination, "SupremeGW.exe");
