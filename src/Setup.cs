@@ -79,11 +79,11 @@ internal static class Setup {
     string stage = Path.GetFullPath(Path.Combine(root, ".s" + Guid.NewGuid().ToString("N").Substring(0, 8)));
     if (!String.Equals(Path.GetDirectoryName(stage), root, StringComparison.OrdinalIgnoreCase) || !String.Equals(Path.GetDirectoryName(destination), root, StringComparison.OrdinalIgnoreCase)) throw new IOException("Unexpected installation directory.");
     string archive = Path.Combine(root, "game-data-" + DataSha256.Substring(0, 12) + ".part");
-    string lock_ = Path.Combine(root, ".setup.lock");
+    string lockPath = Path.Combine(root, ".setup.lock");
     // The exclusive lock stops two installer runs from writing the same partial file at once.
     // Checking the destination again under the lock lets a second run return once the first has
     // finished.
-    using (var guard = new FileStream(lock_, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
+    using (var guard = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
       if (Directory.Exists(destination)) return;
       try {
         Download(archive, progress);
